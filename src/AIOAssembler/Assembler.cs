@@ -5,7 +5,6 @@
  * sentinel. Capture writes the block, and Find later locates it by its header.
  */
 using BepInEx;
-using DSPModSave;
 using HarmonyLib;
 using System;
 using System.Collections.Generic;

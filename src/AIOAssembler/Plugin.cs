@@ -464,7 +464,7 @@ namespace QuavaVex.AIOAssembler
                 int inventory = storage.GetItemCount(item);
                 if (inventory <= 0) continue;
                 int inc = 0;
-                int taken = storage.TakeItem(item, inventory, ref inc);
+                int taken = storage.TakeItem(item, inventory, out inc);
                 if (taken <= 0) continue;
                 int returned = player.TryAddItemToPackage(item, taken, inc, true, storage.entityId, false);
                 if (returned > 0) UIItemup.Up(item, returned);
