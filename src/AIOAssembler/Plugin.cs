@@ -449,18 +449,18 @@ namespace QuavaVex.AIOAssembler
         }
         /// <summary>
         /// For each item that is no longer used: when the first out value of the ingredient rule is
-        /// 0, the buffered amount goes to the player. Unless the second out flag is set, all of
-        /// that item in the storage is also taken and offered to the player's package, with a
-        /// pickup notice for the amount added.
+        /// 0, the buffered amount goes to the player. Unless the rule still holds for the item (some
+        /// recipe still reserves or produces it), all of that item in the storage is also taken and
+        /// offered to the player's package, with a pickup notice for the amount added.
         /// </summary>
         internal static void ReturnUnusedItems(AssemblyLine line, StorageComponent storage, IEnumerable<int> items)
         {
             var player = GameMain.mainPlayer; if (storage == null || player == null) return;
             foreach (int item in items)
             {
-                line.LogisticsRule(item, out int output, out bool pull, true);
+                bool used = line.LogisticsRule(item, out int output, out bool pull, true);
                 if (output == 0) ReturnBufferedItem(line, player, storage.entityId, item);
-                if (pull) continue;
+                if (used) continue;
                 int inventory = storage.GetItemCount(item);
                 if (inventory <= 0) continue;
                 int inc = 0;
