@@ -19,7 +19,7 @@ namespace QuavaVex.AIOAssembler.Tests
         public void Dispose()
         {
             Host.Dispose();
-            Directory.Delete(ConfigFolder, true);
+            if (Directory.Exists(ConfigFolder)) Directory.Delete(ConfigFolder, true);
         }
     }
 }
