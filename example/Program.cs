@@ -19,8 +19,9 @@ using (var host = new Host(folder) { Echo = Console.Out })
     host.Frame();
     host.Click(host.PanelButtons("Recipe")[0]);
     host.UI.recipePicker.Pick(LDB.recipes.Select(Host.SmeltIron));
+    host.Frame();
     Console.WriteLine("Opened its panel and picked Iron ingot for slot 1: " + host.PanelTexts.First(text => text.StartsWith("Slot 1")).Replace('\n', ' '));
-    host.Frame(600);
+    host.Frame(599);
     Show(host, hub, "After 600 frames");
     File.WriteAllBytes(save, host.Save());
     Console.WriteLine($"Saved {new FileInfo(save).Length} bytes to {save}");

@@ -19,12 +19,11 @@ namespace UnityEngine.Events
 
 namespace UnityEngine.EventSystems
 {
-    public interface IEventSystemHandler { }
-    public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
-    public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData eventData); }
+    public interface IPointerClickHandler { void OnPointerClick(PointerEventData eventData); }
+    public interface IDragHandler { void OnDrag(PointerEventData eventData); }
     public class PointerEventData
     {
-        public enum InputButton { Left, Right, Middle }
+        public enum InputButton { Left, Right }
         public InputButton button;
         public Vector2 delta;
     }
@@ -66,7 +65,7 @@ namespace UnityEngine.UI
     public struct ColorBlock { public Color normalColor, highlightedColor, pressedColor, selectedColor; }
     public class Selectable : UIBehaviour
     {
-        public enum Transition { None, ColorTint, SpriteSwap, Animation }
+        public enum Transition { None, ColorTint }
         public Graphic targetGraphic;
         public ColorBlock colors;
         public Transition transition;
@@ -86,7 +85,7 @@ namespace UnityEngine.UI
     public class Scrollbar : Selectable { }
     public class InputField : Selectable
     {
-        public enum ContentType { Standard, IntegerNumber, DecimalNumber }
+        public enum ContentType { Standard, IntegerNumber }
         string value = "";
         public Text textComponent;
         public ContentType contentType;

@@ -13,12 +13,8 @@ namespace UnityEngine
     {
         public virtual string name { get; set; }
 
-        /// <summary>Destroys at once: the object's behaviours get OnDestroy, children go first.</summary>
-        public static void Destroy(Object target)
-        {
-            if (target is GameObject gameObject) gameObject.Destroy();
-            else if (target is Component component) component.gameObject.Remove(component);
-        }
+        /// <summary>Destroys a game object at once: its behaviours get OnDestroy, its children's first.</summary>
+        public static void Destroy(Object target) => (target as GameObject)?.Destroy();
     }
 
     public sealed class GameObject : Object
@@ -47,14 +43,10 @@ namespace UnityEngine
             return component;
         }
         void Attach(Component component) { component.gameObject = this; components.Add(component); }
-        internal void Remove(Component component)
-        {
-            if (components.Remove(component) && component is MonoBehaviour) Send(component, "OnDestroy");
-        }
         internal void Destroy()
         {
             foreach (var child in transform.children.ToArray()) child.gameObject.Destroy();
-            foreach (var component in components.ToArray()) if (!(component is Transform)) Remove(component);
+            foreach (var component in components.ToArray()) if (components.Remove(component) && component is MonoBehaviour) Send(component, "OnDestroy");
             transform.SetParent(null);
             Live.Remove(this);
         }
@@ -201,8 +193,8 @@ namespace UnityEngine
     public class Sprite : Object { }
     public class Material : Object { }
     public class Texture : Object { }
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera }
+    public enum TextAnchor { MiddleLeft, MiddleCenter, MiddleRight }
     public enum HorizontalWrapMode { Wrap, Overflow }
     public enum VerticalWrapMode { Truncate, Overflow }
 
@@ -232,7 +224,6 @@ namespace UnityEngine
         public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
         public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
         public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y);
-        public override string ToString() => $"({x}, {y})";
     }
     public struct Vector3
     {
