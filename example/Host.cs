@@ -80,12 +80,21 @@ namespace Example
             var arrow = Widget("Proliferation arrow", new Vector2(), new Vector2(23, 13)).gameObject.AddComponent<UIIncArrow>();
             arrow.arrowImage = arrow.GetComponent<Image>();
             arrow.arrowArray = Enumerable.Range(0, 11).Select(level => new Sprite { name = "arrow " + level }).ToArray();
+            var copy = Widget("Copy button", new Vector2(), new Vector2(60, 24)).gameObject.AddComponent<UIButton>();
+            copy.button = copy.gameObject.AddComponent<Button>();
+            copy.button.targetGraphic = copy.GetComponent<Image>();
+            var station = Widget("Station window", new Vector2(), new Vector2(600, 500)).gameObject.AddComponent<UIStationWindow>();
+            var slider = Widget("Slider", new Vector2(), new Vector2(200, 20)).gameObject.AddComponent<Slider>();
+            slider.transform.SetParent(station.transform, false);
+            slider.handleRect = Widget("Handle", new Vector2(), new Vector2(20, 20));
+            slider.handleRect.SetParent(slider.transform, false);
             UI = new UIGame
             {
                 controlPanelWindow = new UIControlPanelWindow { FONT_SAIRASB = new Font(), filterPanel = new UIControlPanelFilterPanel { sortFilterBox = combo } },
                 storageWindow = new UIStorageWindow { windowTrans = Widget("Storage window", new Vector2(-300, 0), new Vector2(420, 560)) },
                 recipePicker = new UIRecipePicker { pickerTrans = Widget("Recipe picker", new Vector2(300, 0), new Vector2(360, 420)) },
-                assemblerWindow = new UIAssemblerWindow(),
+                assemblerWindow = new UIAssemblerWindow { copyButton = copy },
+                stationWindow = station,
             };
             UIRoot.instance = new UIRoot { uiGame = UI };
         }

@@ -152,23 +152,7 @@ namespace QuavaVex.AIOAssembler.Tests
         }
 
         [Fact]
-        public void ClearingASlotReturnsItsItemsAndKeepsThoseAnotherRecipeUses()
-        {
-            Storage.AddItem(Host.IronOre, 20, 0, out _);
-            Storage.AddItem(Host.IronIngot, 10, 0, out _);
-            Choose(0, Host.SmeltIron);
-            Choose(1, Host.MakeGear);
-
-            Clear(0);
-
-            Assert.Equal(0, Line.RecipeId(0));
-            Assert.Equal(20, Package.GetItemCount(Host.IronOre));
-            Assert.Equal(10, Storage.GetItemCount(Host.IronIngot) + Line.Ingredients.Count(Host.IronIngot));
-            Assert.Contains("Recipe cleared. Items shared with other recipes stay in storage.", Host.PanelTexts);
-        }
-
-        [Fact]
-        public void ClearingASlotKeepsAnInputThatAnotherSlotSharesInStorageAndInTheBuffer()
+        public void ClearingASlotReturnsItsOwnItemsAndKeepsAnInputThatAnotherSlotSharesInStorageAndInTheBuffer()
         {
             Storage.AddItem(Host.IronIngot, 50, 0, out _);
             Storage.AddItem(Host.CopperIngot, 20, 0, out _);
@@ -183,6 +167,8 @@ namespace QuavaVex.AIOAssembler.Tests
             Assert.Equal((stored, buffered), (Storage.GetItemCount(Host.IronIngot), Line.Ingredients.Count(Host.IronIngot)));
             Assert.Equal(0, Package.GetItemCount(Host.IronIngot));
             Assert.Equal(20, Package.GetItemCount(Host.CopperIngot));
+            Assert.Equal(0, Line.RecipeId(1));
+            Assert.Contains("Recipe cleared. Items shared with other recipes stay in storage.", Host.PanelTexts);
         }
 
         [Fact]
