@@ -144,8 +144,8 @@ namespace UnityEngine
         Rect WorldRect()
         {
             var screen = new Rect(0f, 0f, Screen.width, Screen.height);
-            var area = parent is RectTransform rect ? rect.WorldRect() : screen;
             if (!(parent is RectTransform) && GetComponent<Canvas>() != null) return screen;
+            var area = parent is RectTransform rect ? rect.WorldRect() : screen;
             Vector2 low = area.min + Vector2.Scale(area.size, anchorMin), high = area.min + Vector2.Scale(area.size, anchorMax);
             var size = high - low + sizeDelta;
             var origin = low + Vector2.Scale(high - low, pivot) + anchoredPosition;

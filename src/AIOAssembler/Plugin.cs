@@ -458,7 +458,7 @@ namespace QuavaVex.AIOAssembler
             var player = GameMain.mainPlayer; if (storage == null || player == null) return;
             foreach (int item in items)
             {
-                bool used = line.LogisticsRule(item, out int output, out bool pull, true);
+                bool used = line.LogisticsRule(item, out int output, out _, true);
                 if (output == 0) ReturnBufferedItem(line, player, storage.entityId, item);
                 if (used) continue;
                 int inventory = storage.GetItemCount(item);
