@@ -176,7 +176,7 @@ namespace QuavaVex.AIOAssembler
                     $"{itemId}, recipe={recipeId}, tech={techId}, Structure Matrix present={radar != null}."); return;
             }
             LocalizationModule.RegisterTranslation("AIOAssembler.Name", "AIO Assembler");
-            LocalizationModule.RegisterTranslation("AIOAssembler.Description", "Runs up to eight recipes using shared storage.");
+            LocalizationModule.RegisterTranslation("AIOAssembler.Description", "Runs up to ten recipes using shared storage.");
             LocalizationModule.RegisterTranslation("AIOAssembler.Unlock", "Unlocks the AIO Assembler.");
             // Both models are kept so ConfigurePower can check that the new model received its own
             // prefab descriptor rather than the template's.

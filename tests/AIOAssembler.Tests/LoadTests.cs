@@ -26,6 +26,7 @@ namespace QuavaVex.AIOAssembler.Tests
             Assert.Equal(Host.HubItem.ID, LDB.recipes.Select(1789).Results.Single());
             Assert.NotNull(LDB.techs.Select(1989));
             Assert.Equal("AIO Assembler", LocalizationModule.Translations["AIOAssembler.Name"]);
+            Assert.Contains("up to ten recipes", LocalizationModule.Translations["AIOAssembler.Description"]);
             Assert.Contains("[Info: AIO Assembler] AIO IDs: item 2908, model 669, recipe 1789, tech 1989", Host.Log);
             Assert.True(Harmony.HasAnyPatches(Plugin.Id));
 
