@@ -72,7 +72,7 @@ namespace QuavaVex.AIOAssembler
 
         public void SetMultiplier(int multiplier)
         {
-            if (multiplier < 1 || multiplier > 1000) throw new ArgumentOutOfRangeException(nameof(multiplier));
+            if (multiplier < 1 || multiplier > BatchRecipe.MaximumMultiplier) throw new ArgumentOutOfRangeException(nameof(multiplier));
             Multiplier = multiplier;
         }
 
@@ -88,7 +88,7 @@ namespace QuavaVex.AIOAssembler
         internal int SlotOverride(int index) => slots[index].OverrideMultiplier;
         internal void SetSlotOverride(int index, int multiplier)
         {
-            if (multiplier < 0 || multiplier > 1000) throw new ArgumentOutOfRangeException(nameof(multiplier));
+            if (multiplier < 0 || multiplier > BatchRecipe.MaximumMultiplier) throw new ArgumentOutOfRangeException(nameof(multiplier));
             slots[index].OverrideMultiplier = multiplier;
         }
         /// <summary>
@@ -199,12 +199,12 @@ namespace QuavaVex.AIOAssembler
                         {
                             float rate = slot.Recipe.Type == ERecipeType.Smelt ? smeltingDeliveryRate : assemblyDeliveryRate;
                             double raw = Math.Ceiling(rate * Math.Max(1f, slot.Speed) * RefillWindowTicks / slot.Duration);
-                            batches = (int)Math.Min(int.MaxValue, Math.Max((long)BufferedBatches, raw));
+                            batches = (int)Math.Min(int.MaxValue, Math.Max(BufferedBatches, raw));
                         }
                         long amount = change.Input;
                         // Both the per-change amount and the running total are clamped to
                         // int.MaxValue so the cast below cannot overflow.
-                        total = Math.Min(int.MaxValue, total + Math.Min(int.MaxValue, amount) * (long)batches);
+                        total = Math.Min(int.MaxValue, total + Math.Min(int.MaxValue, amount) * batches);
                         output |= change.Output > 0;
                     }
             reserve = (int)total;
@@ -308,7 +308,7 @@ namespace QuavaVex.AIOAssembler
                 line.SetRecipe(i, id, recipe, time);
                 // Progress is restored only with a saved multiplier in range and is clamped to the
                 // current duration; otherwise the batch restarts from zero.
-                if (progress > 0 && multiplier >= 1 && multiplier <= 1000) { line.slots[i].Progress = Math.Min(progress, time); line.slots[i].Multiplier = multiplier; }
+                if (progress > 0 && multiplier >= 1 && multiplier <= BatchRecipe.MaximumMultiplier) { line.slots[i].Progress = Math.Min(progress, time); line.slots[i].Multiplier = multiplier; }
             }
             if (version >= 2) line.Ingredients.Read(reader);
             if (version >= 4) for (int i = 0; i < SlotCount; i++) line.SetSlotOverride(i, reader.ReadInt32());
@@ -352,9 +352,9 @@ namespace QuavaVex.AIOAssembler
                     // Progress moves in whole units, and only the work actually used is
                     // subtracted. Example: Duration 60, 1 work plus 0.4 carried, speed 1: progress
                     // rises by 1 and 0.4 is carried to the next call.
-                    int remaining = slot.Duration - slot.Progress, step2 = (int)Math.Min(remaining, availableWork * speed);
-                    slot.Progress += step2;
-                    availableWork -= step2 / speed;
+                    int remaining = slot.Duration - slot.Progress, gained = (int)Math.Min(remaining, availableWork * speed);
+                    slot.Progress += gained;
+                    availableWork -= gained / speed;
                     if (slot.Progress < slot.Duration)
                     {
                         slot.RemainingWork = (float)Math.Max(0d, availableWork);
