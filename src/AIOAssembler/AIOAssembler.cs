@@ -59,12 +59,12 @@ namespace QuavaVex.AIOAssembler {
     StorageComponent scratch;
     internal static int OutputStock(StorageComponent storage,int item,out long points) { long total=0;points=0;
       for(int i=0;i<storage.size;i++) { var g=storage.grids[i]; if(g.itemId==item&&g.count>0) { total+=g.count; points+=g.inc; } }
-      return (int)Math.Min(2147483647L,total); }
+      return (int)Math.Min(int.MaxValue,total); }
     internal static void RefillFromStorage(StorageComponent storage,AssemblyLine line) {
       var items=line.LogisticsItems();
       for(int i=0;i<items.Count;i++) {
-        int item=items[i],target,buffered,points,add,take; bool logistic;
-        line.LogisticsRule(item,out target,out logistic,false);
+        int item=items[i],target,buffered,points,add,take;
+        line.LogisticsRule(item,out target,out _,false);
         if(target<=0) continue;
         buffered=line.Ingredients.Read(item,out points);
         add=target-buffered;
@@ -90,7 +90,7 @@ namespace QuavaVex.AIOAssembler {
     }
     internal static bool HasInputs(IngredientBuffer buffer,BatchRecipe recipe,int multiplier) { foreach(var c in recipe.Changes) if(c.Input>0&&buffer.Count(c.Item)<c.Input) return false;return true; }
     public bool TryComplete(StorageComponent storage,BatchRecipe recipe,int multiplier,AssemblyLine line) {
-      if(multiplier<1||multiplier>1000) throw new ArgumentOutOfRangeException("multiplier");
+      if(multiplier<1||multiplier>BatchRecipe.MaximumMultiplier) throw new ArgumentOutOfRangeException("multiplier");
       if(storage==null||storage.size<=0||storage.grids==null||storage.grids.Length<storage.size) return false;
       var buffer=line.Ingredients;
       // Every output item must index itemStackCount, each scaled output must fit in an int, and
@@ -99,9 +99,9 @@ namespace QuavaVex.AIOAssembler {
       // The scratch storage is kept between calls and rebuilt only when the size changes.
       if(scratch==null||scratch.size!=storage.size) scratch=new StorageComponent(storage.size);
       scratch.type=storage.type;scratch.bans=storage.bans;Array.Copy(storage.grids,scratch.grids,storage.size);
-      foreach(var change in recipe.Changes) { int output=change.Output*multiplier;int inc;if(output>0) { if(scratch.AddItem(change.Item,output,0,out inc,false)!=output) return false;
-          // A batch also fails if its output item then occupies more than 8 grids.
-          int stacks=0;for(int i=0;i<scratch.size;i++) if(scratch.grids[i].itemId==change.Item&&scratch.grids[i].count>0) if(++stacks>8) return false;
+      foreach(var change in recipe.Changes) { int output=change.Output*multiplier;if(output>0) { if(scratch.AddItem(change.Item,output,0,out _,false)!=output) return false;
+          // A batch also fails if its output item then occupies more than OutputSlotsPerProduct grids.
+          int stacks=0;for(int i=0;i<scratch.size;i++) if(scratch.grids[i].itemId==change.Item&&scratch.grids[i].count>0) if(++stacks>AssemblyLine.OutputSlotsPerProduct) return false;
         } }
       // Inputs are consumed only after all outputs are known to fit. The copy back then publishes
       // the trial grids and resets the storage's search hints.

@@ -44,17 +44,17 @@ namespace QuavaVex.AIOAssembler
             var type = AccessTools.Field(typeof(RecipeProto), "Type");
             for (var i = 5; i + 1 < code.Count; i++)
             {
-                var instruction = code[i + 1];
+                var branch = code[i + 1];
                 if (!code[i - 4].LoadsField(filter) || !code[i].LoadsField(type)
-                 || (instruction.opcode != OpCodes.Bne_Un && instruction.opcode != OpCodes.Bne_Un_S)) continue;
+                 || (branch.opcode != OpCodes.Bne_Un && branch.opcode != OpCodes.Bne_Un_S)) continue;
                 var match = new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(RecipePickerFilter), "Matches"));
                 // Jumps that targeted the old branch now land on the call, which still sees both
                 // values on the stack.
-                match.labels.AddRange(instruction.labels);
-                match.blocks.AddRange(instruction.blocks);
-                instruction.labels.Clear();
-                instruction.blocks.Clear();
-                instruction.opcode = OpCodes.Brfalse;
+                match.labels.AddRange(branch.labels);
+                match.blocks.AddRange(branch.blocks);
+                branch.labels.Clear();
+                branch.blocks.Clear();
+                branch.opcode = OpCodes.Brfalse;
                 code.Insert(i + 1, match);
                 Installed = true;
                 break;
@@ -81,7 +81,7 @@ namespace QuavaVex.AIOAssembler
             result[overflow] = Magic;
             result[overflow + 1] = Version;
             result[overflow + 2] = item;
-            if (line != null) for (var i = 0; i < 10; i++) result[overflow + 3 + i] = line.RecipeId(i);
+            if (line != null) for (var i = 0; i < AssemblyLine.SlotCount; i++) result[overflow + HeaderSize + i] = line.RecipeId(i);
             return result;
         }
 
@@ -94,7 +94,7 @@ namespace QuavaVex.AIOAssembler
             if (parameters == null) return -1;
             // Search the overflow header itself; native slots 0..109 never participate.
             for (var o = parameters.Length - Size; o >= NativeStorageSize; o--)
-                if (parameters[o] == Magic && parameters[o + 1] == Version && parameters[o + 2] == item) return o + 3;
+                if (parameters[o] == Magic && parameters[o + 1] == Version && parameters[o + 2] == item) return o + HeaderSize;
             return -1;
         }
     }
