@@ -136,10 +136,10 @@ namespace QuavaVex.AIOAssembler
                 // Passes the panel's anchor, the current multiplier getter, and the action that
                 // applies a multiplier to every slot.
                 register?.Invoke(null, new object[] { new Func<RectTransform>(() => panel.MultiplierAnchor), new Func<int>(() => panel.Multiplier), new Action<int>(panel.ApplyMultiplierToAllSlots) });
-                var register_storage = honeyPlugin.Instance.GetType().GetMethod("RegisterExternalBuildingSettings");
+                var registerSettings = honeyPlugin.Instance.GetType().GetMethod("RegisterExternalBuildingSettings");
                 // Per-building multiplier hooks. ReadBuildingMultiplier returns 0 for a non-hub
                 // entity and 1 for a hub with no line yet.
-                register_storage?.Invoke(null, new object[] { new Func<PlanetFactory, int, int>(ReadBuildingMultiplier), new Action<PlanetFactory, int, int>(ApplyBuildingMultiplier) });
+                registerSettings?.Invoke(null, new object[] { new Func<PlanetFactory, int, int>(ReadBuildingMultiplier), new Action<PlanetFactory, int, int>(ApplyBuildingMultiplier) });
             }
         }
 
@@ -244,14 +244,14 @@ namespace QuavaVex.AIOAssembler
         /// </summary>
         void ConfigurePower()
         {
-            var model = buildingModel.prefabDesc;
-            if (model == null || ReferenceEquals(model, templateModel.prefabDesc)) { Logger.LogError("AIO Assembler could not initialize its independent power descriptor."); return; }
-            model.isAssembler = false;
+            var desc = buildingModel.prefabDesc;
+            if (desc == null || ReferenceEquals(desc, templateModel.prefabDesc)) { Logger.LogError("AIO Assembler could not initialize its independent power descriptor."); return; }
+            desc.isAssembler = false;
             // Example: an assemblerSpeed of 20000 gives 2, and 7500 gives 1 because of the floor.
-            machineSpeed = Mathf.Max(1f, model.assemblerSpeed / 10000f);
-            model.isStorage = true; model.storageCol = StorageColumns; model.storageRow = StorageRows;
-            model.isPowerConsumer = true; model.workEnergyPerTick = 9000L; model.idleEnergyPerTick = 300L;
-            model.multiLevel = false;
+            machineSpeed = Mathf.Max(1f, desc.assemblerSpeed / 10000f);
+            desc.isStorage = true; desc.storageCol = StorageColumns; desc.storageRow = StorageRows;
+            desc.isPowerConsumer = true; desc.workEnergyPerTick = 9000L; desc.idleEnergyPerTick = 300L;
+            desc.multiLevel = false;
             Logger.LogInfo("AIO Assembler registered with native storage and power.");
         }
 
@@ -390,8 +390,8 @@ namespace QuavaVex.AIOAssembler
                 // Unpacks the key: the high 32 bits give the planet and the low 32 bits the
                 // entity.
                 int planet = (int)(key >> 32), entity = (int)key;
-                var active = data.galaxy.PlanetById(planet);
-                var factory = active == null ? null : active.factory;
+                var planetData = data.galaxy.PlanetById(planet);
+                var factory = planetData == null ? null : planetData.factory;
                 if (factory == null || entity <= 0 || entity >= factory.entityPool.Length) continue;
                 int storageId = factory.entityPool[entity].storageId;
                 var pool = factory.factoryStorage.storagePool;
@@ -406,12 +406,12 @@ namespace QuavaVex.AIOAssembler
                 NativeStorage.RefillFromStorage(currentStorage, line);
                 // Without a valid power consumer, the line is still advanced, with served power 0
                 // and rate 0, and its animation is stopped.
-                int power = factory.entityPool[entity].powerConId;
-                if (power <= 0 || power >= factory.powerSystem.consumerPool.Length)
+                int consumerId = factory.entityPool[entity].powerConId;
+                if (consumerId <= 0 || consumerId >= factory.powerSystem.consumerPool.Length)
                 {
                     line.PowerServed = 0; line.AdvancePowered(0, hasInputs, complete); Animate(factory, entity, 0, false); continue;
                 }
-                var consumer = factory.powerSystem.consumerPool[power];
+                var consumer = factory.powerSystem.consumerPool[consumerId];
                 // Served power is read only when at least one slot is configured and the network
                 // ID is in range; otherwise it is 0.
                 int configured = line.ConfiguredSlots, net = consumer.networkId;
@@ -422,12 +422,12 @@ namespace QuavaVex.AIOAssembler
                 // Served fractions below 0.1 stop the line. Otherwise the rate is machineSpeed
                 // times the served fraction, so speed 2 at 0.8 served runs at 1.6.
                 line.AdvancePowered(effective, hasInputs, complete, batchSpeed);
-                long work = line.WorkingMachines(hasInputs);
+                long working = line.WorkingMachines(hasInputs);
                 // Demand follows the number of working machines: idle draw when none work,
                 // otherwise work draw times the count. For example, 3 working machines at 9000
                 // request 27000.
-                factory.powerSystem.consumerPool[power].requiredEnergy = work == 0 ? consumer.idleEnergyPerTick : consumer.workEnergyPerTick * work;
-                Animate(factory, entity, served, line.HasPower && work > 0);
+                factory.powerSystem.consumerPool[consumerId].requiredEnergy = working == 0 ? consumer.idleEnergyPerTick : consumer.workEnergyPerTick * working;
+                Animate(factory, entity, served, line.HasPower && working > 0);
             }
             // Cleared so the shared delegates cannot act on a building after the loop ends.
             currentStorage = null; currentLine = null;
@@ -463,8 +463,7 @@ namespace QuavaVex.AIOAssembler
                 if (used) continue;
                 int inventory = storage.GetItemCount(item);
                 if (inventory <= 0) continue;
-                int inc = 0;
-                int taken = storage.TakeItem(item, inventory, out inc);
+                int taken = storage.TakeItem(item, inventory, out int inc);
                 if (taken <= 0) continue;
                 int returned = player.TryAddItemToPackage(item, taken, inc, true, storage.entityId, false);
                 if (returned > 0) UIItemup.Up(item, returned);
@@ -476,10 +475,9 @@ namespace QuavaVex.AIOAssembler
         /// </summary>
         static void ReturnBufferedItem(AssemblyLine line, Player player, int entity, int item)
         {
-            int quality;
-            int count = line.Ingredients.Read(item, out quality);
+            int count = line.Ingredients.Read(item, out int points);
             if (count <= 0) return;
-            int inserted = player.TryAddItemToPackage(item, count, quality, true, entity, false);
+            int inserted = player.TryAddItemToPackage(item, count, points, true, entity, false);
             line.Ingredients.Set(item, 0, 0);
             if (inserted > 0) UIItemup.Up(item, inserted);
         }
