@@ -54,16 +54,16 @@ namespace QuavaVex.AIOAssembler {
     /// <summary>
     /// These arrays are indexed by slot, 0 to 9, and stay parallel.
     /// </summary>
-    private readonly Text[] recipeLabels = new Text[10], multiplierLabels = new Text[10];
-    private readonly Image[] recipeIcons = new Image[10], progress = new Image[10], items = new Image[30];
-    private readonly Button[] clear = new Button[10];
-    private readonly Text[] counts = new Text[30];
-    private readonly UIIncArrow[] arrows = new UIIncArrow[30];
+    private readonly Text[] recipeLabels = new Text[AssemblyLine.SlotCount], multiplierLabels = new Text[AssemblyLine.SlotCount];
+    private readonly Image[] recipeIcons = new Image[AssemblyLine.SlotCount], progress = new Image[AssemblyLine.SlotCount], items = new Image[InventorySlots];
+    private readonly Button[] clear = new Button[AssemblyLine.SlotCount];
+    private readonly Text[] counts = new Text[InventorySlots];
+    private readonly UIIncArrow[] arrows = new UIIncArrow[InventorySlots];
     /// <summary>
     /// Both lists are cleared and refilled on every Refresh; their capacities match the twenty
     /// input tiles and ten output tiles.
     /// </summary>
-    private readonly List<int> inputs = new List<int>(20), outputs = new List<int>(10);
+    private readonly List<int> inputs = new List<int>(AssemblyLine.InputSlotCount), outputs = new List<int>(AssemblyLine.OutputSlotCount);
     private AssemblyLine line;
     private StorageComponent selectedStorage;
     private bool showStorage, confirmClear;
@@ -206,7 +206,7 @@ namespace QuavaVex.AIOAssembler {
       for (int i = 0; i < items.Length; i++) {
         // Input tiles 0–9 sit at y 276 and 10–19 at y 327, outputs at 385. x = 137 + 82 * (i %
         // 10), so tile 13 is at (383, 327).
-        int row = i < 20 ? 276 + 51 * (i / 10) : 385, count = InventorySlots / 3; Image tile = Surface(panel, "Inventory slot", 137 + 82 * (i % count), row, 63f, 45f);
+        int row = i < AssemblyLine.InputSlotCount ? 276 + 51 * (i / 10) : 385, count = InventorySlots / 3; Image tile = Surface(panel, "Inventory slot", 137 + 82 * (i % count), row, 63f, 45f);
         items[i] = Surface(tile.transform, "Item icon", 4f, 2f, 31f, 31f); items[i].raycastTarget = false;
         if (template != null) {
           Image arrow = Surface(tile.transform, "Proliferation arrows", 58f, 3f, 23f, 13f);
@@ -415,8 +415,7 @@ namespace QuavaVex.AIOAssembler {
       nextRefresh = Time.unscaledTime + .12f; Refresh(storage);
     }
     /// <summary>
-    /// World corners run bottom-left, top-left, top-right, bottom-right. Here lower is the window's
-    /// top-left corner, upper its top-right and height its bottom-left.
+    /// World corners run bottom-left, top-left, top-right, bottom-right.
     /// </summary>
     private void Dock(RectTransform window, bool right) {
       if (window == null) return;
@@ -425,24 +424,24 @@ namespace QuavaVex.AIOAssembler {
       Camera camera = canvas != null && canvas.renderMode != RenderMode.ScreenSpaceOverlay
         ? canvas.worldCamera : null;
       panel.GetWorldCorners(corners);
-      Vector2 main = RectTransformUtility.WorldToScreenPoint(null,
+      Vector2 edge = RectTransformUtility.WorldToScreenPoint(null,
         corners[right ? 2 : 1]);
       window.GetWorldCorners(corners);
-      Vector2 lower = RectTransformUtility.WorldToScreenPoint(camera, corners[1]);
-      Vector2 upper = RectTransformUtility.WorldToScreenPoint(camera, corners[2]);
-      Vector2 height = RectTransformUtility.WorldToScreenPoint(camera, corners[0]);
-      float width = Mathf.Abs(upper.x - lower.x), verticalHalf = Mathf.Abs(lower.y - height.y);
+      Vector2 topLeft = RectTransformUtility.WorldToScreenPoint(camera, corners[1]);
+      Vector2 topRight = RectTransformUtility.WorldToScreenPoint(camera, corners[2]);
+      Vector2 bottomLeft = RectTransformUtility.WorldToScreenPoint(camera, corners[0]);
+      float width = Mathf.Abs(topRight.x - topLeft.x), height = Mathf.Abs(topLeft.y - bottomLeft.y);
       // The window's top-left goes 6 px beside the panel: with panel x 467.5 and window width 400,
       // left docking gives 61.5.
-      float signedX = right ? main.x + 6f : main.x - 6f - width;
+      float x = right ? edge.x + 6f : edge.x - 6f - width;
       // x stays within the screen width; y stays between the window's height and the screen top,
       // so the whole window stays visible.
-      Vector2 requested = new Vector2(Mathf.Clamp(signedX, 0f, Mathf.Max(0f, Screen.width - width)),
-        Mathf.Clamp(main.y, Mathf.Min(verticalHalf, Screen.height), Screen.height));
+      Vector2 requested = new Vector2(Mathf.Clamp(x, 0f, Mathf.Max(0f, Screen.width - width)),
+        Mathf.Clamp(edge.y, Mathf.Min(height, Screen.height), Screen.height));
       Vector2 current, target;
       // Both points go into parent-local space and only their difference is added, so the window's
       // pivot and anchors don't matter.
-      if (RectTransformUtility.ScreenPointToLocalPointInRectangle(parent, lower, camera, out current) &&
+      if (RectTransformUtility.ScreenPointToLocalPointInRectangle(parent, topLeft, camera, out current) &&
         RectTransformUtility.ScreenPointToLocalPointInRectangle(parent, requested, camera, out target))
         window.anchoredPosition += target - current;
     }
@@ -492,20 +491,20 @@ namespace QuavaVex.AIOAssembler {
         }
       }
       for (int i = 0; i < items.Length; i++) {
-        bool input = i < 20; List<int> list = input ? inputs : outputs; int pos = input ? i : i - 20;
+        bool input = i < AssemblyLine.InputSlotCount; List<int> list = input ? inputs : outputs; int pos = input ? i : i - AssemblyLine.InputSlotCount;
         ItemProto item = pos < list.Count ? LDB.items.Select(list[pos]) : null;
         items[i].sprite = item == null ? null : item.iconSprite; items[i].enabled = item != null; items[i].color = Color.white;
         if (item == null) { counts[i].text = ""; SetArrows(i, 0); }
         else {
-          int ordinary; long separate;
-          if (input) { ordinary = line.Ingredients.Read(item.ID, out int stagedValue); separate = stagedValue; }
-          else { ordinary = NativeStorage.OutputStock(storage, item.ID, out separate); }
-          // The arrow level is separate / ordinary clamped to 0–10: 45 over 20 gives 2. A count of
+          int count; long points;
+          if (input) { count = line.Ingredients.Read(item.ID, out int bufferedPoints); points = bufferedPoints; }
+          else { count = NativeStorage.OutputStock(storage, item.ID, out points); }
+          // The arrow level is points / count clamped to 0–10: 45 over 20 gives 2. A count of
           // 0 gives level 0 and avoids dividing by zero.
-          SetArrows(i, ordinary > 0 ? (int)Math.Max(0L, Math.Min(10L, separate / ordinary)) : 0);
+          SetArrows(i, count > 0 ? (int)Math.Max(0L, Math.Min(10L, points / count)) : 0);
           // Input tiles read "stock/target"; output tiles show only the stock.
-          line.LogisticsRule(item.ID, out int target, out bool ignoredLimit, true);
-          counts[i].text = input ? ordinary + "/" + target : ordinary.ToString();
+          line.LogisticsRule(item.ID, out int target, out _, true);
+          counts[i].text = input ? count + "/" + target : count.ToString();
         }
       }
     }
