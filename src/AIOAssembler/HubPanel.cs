@@ -41,7 +41,7 @@ namespace QuavaVex.AIOAssembler {
     /// Upper bound for the slot editor; the field's character limit of 4 is just enough to type
     /// 1000.
     /// </summary>
-    private const int MaxMultiplier = 1000;
+    private const int MaxMultiplier = BatchRecipe.MaximumMultiplier;
     private readonly Plugin plugin;
     private GameObject root;
     private RectTransform panel, dockedStorage;

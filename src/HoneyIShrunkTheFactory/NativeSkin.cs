@@ -32,7 +32,7 @@ namespace QuavaVex.HoneyIShrunkTheFactory
             if (reference != null) button = reference.button;
             // Takes the first slider, inactive ones included, that has a handle, because Slider
             // later reads the handle's image.
-            if (game.stationWindow != null) foreach (var item in game.stationWindow.GetComponentsInChildren<Slider>(true)) if (item.handleRect != null) { slider = item; break; }
+            if (game.stationWindow != null) foreach (var candidate in game.stationWindow.GetComponentsInChildren<Slider>(true)) if (candidate.handleRect != null) { slider = candidate; break; }
         }
 
         /// <summary>
