@@ -458,8 +458,8 @@ namespace QuavaVex.AIOAssembler
             var player = GameMain.mainPlayer; if (storage == null || player == null) return;
             foreach (int item in items)
             {
-                bool used = line.LogisticsRule(item, out int output, out _, true);
-                if (output == 0) ReturnBufferedItem(line, player, storage.entityId, item);
+                bool used = line.LogisticsRule(item, out int reserve, out _, true);
+                if (reserve == 0) ReturnBufferedItem(line, player, storage.entityId, item);
                 if (used) continue;
                 int inventory = storage.GetItemCount(item);
                 if (inventory <= 0) continue;
